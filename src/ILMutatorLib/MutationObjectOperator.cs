@@ -1,0 +1,8 @@
+namespace ILMutatorLib
+{
+    /// <summary>
+    /// Objektni operator apstrakcija
+    /// </summary>
+    public abstract class MutationObjectOperator : MutationOperator
+    { }
+}

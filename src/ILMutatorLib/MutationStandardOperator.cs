@@ -1,0 +1,8 @@
+namespace ILMutatorLib
+{
+    /// <summary>
+    /// Standardni operator apstrakcija
+    /// </summary>
+    public abstract class MutationStandardOperator : MutationOperator
+    { }
+}

@@ -1,0 +1,66 @@
+using Mono.Cecil;
+using Cecil.Decompiler.Languages;
+using System.IO;
+using Cecil.Decompiler;
+
+namespace ILMutatorLib
+{
+    /// <summary>
+    /// Renders the mutated method as C# from both the original and the mutated assembly so the two
+    /// can be compared.
+    /// </summary>
+    public class MyDecompiler
+    {
+        private MutationInfo m_mutationInfo;
+
+        public MyDecompiler(MutationInfo mi)
+        {
+            m_mutationInfo = mi;
+        }
+
+        public string CSharpCodeForOriginal()
+        {
+            MethodDefinition md = getMethodFromAssembly(m_mutationInfo.AssemblyPath);
+            string code = getCSharpCodeFromMethod(md);
+            return code;
+        }
+
+        public string CSharpCodeForMutant()
+        {
+            MethodDefinition md = getMethodFromAssembly(m_mutationInfo.MutatedAssemblyPath);
+            string code = getCSharpCodeFromMethod(md);
+            return code;
+        }
+
+        /// <summary>
+        /// Returns the first method with a matching name, so with overloads it may not be the one
+        /// that was mutated; null if none matches.
+        /// </summary>
+        private MethodDefinition getMethodFromAssembly(string asmPath)
+        {
+            AssemblyDefinition assembly = AssemblyFactory.GetAssembly(asmPath);
+            TypeDefinition type = assembly.MainModule.Types[m_mutationInfo.TypeName];
+            foreach (MethodDefinition md in type.Methods)
+            {
+                if (md.Name == m_mutationInfo.MethodName)
+                    return md;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Returns null when no method was found.
+        /// </summary>
+        private string getCSharpCodeFromMethod(MethodDefinition method)
+		{
+			if (method != null) {
+				ILanguage il = CSharp.GetLanguage(CSharpVersion.V3);
+				StringWriter sw = new StringWriter();
+				ILanguageWriter writer = il.GetWriter(new PlainTextFormatter(sw));
+				writer.Write(method);
+				return sw.GetStringBuilder().ToString();
+			}
+			return null;
+        }
+    }
+}

@@ -1,0 +1,123 @@
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace ILMutatorLib.Operators
+{
+    /// <summary>
+    /// Exception handler removal
+    /// </summary>
+    public class EHR : MutationObjectOperator
+    {
+        /// <summary>
+        /// Removes one not-yet-applied exception handler per call; returns false once none are
+        /// left.
+        /// </summary>
+        protected override bool find(AssemblyDefinition asm, out string before, out string after, out MutationInfo mInfo)
+        {
+            before = null;
+            after = null;
+            mInfo = null;
+
+            ModuleDefinition module = asm.MainModule;
+            TypeDefinitionCollection types = module.Types;
+            foreach (TypeDefinition type in types)
+            {
+                if (type.FullName == "<Module>" || type.IsValueType || type.IsInterface)
+                    continue;
+
+                MethodDefinitionCollection methods = type.Methods;
+                foreach (MethodDefinition method in methods)
+                {
+                    if (!method.HasBody)
+                        continue;
+                    ExceptionHandlerCollection exhandlers = method.Body.ExceptionHandlers;
+
+                    // If there is only one generic exception handler then skip
+                    if (exhandlers.Count == 1 && exhandlers[0].Type == ExceptionHandlerType.Catch)
+                        continue;
+
+                    // Find an exception handler that was not mutated yet 
+                    ExceptionHandler intExhandler = null;
+                    foreach (ExceptionHandler exhandler in exhandlers)
+                    {
+                        if (applied.Contains(getHash(type, method, exhandler)))
+                            continue;
+                        intExhandler = exhandler;
+                        break;
+                    }
+                    if (intExhandler == null)
+                        continue;
+
+                    // =============== MUTATION ================
+
+                    before = Helper.GetInstance().methodBody(method);
+                    // remove the exception handler
+                    exhandlers.Remove(intExhandler);
+                    // Besides dropping the handler entry, its code is deleted so that no orphaned
+                    // handler code remains in the body.
+                    removeInstructions(method, intExhandler.HandlerStart, intExhandler.HandlerEnd);
+
+                    // ============= END MUTATION =============
+
+                    after = Helper.GetInstance().methodBody(method); // mutated method
+
+                    applied.Add(getHash(type, method, intExhandler));
+                    mInfo = new MutationInfo(method);
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        public override string Info
+        {
+            get { return "Exception handler removal"; }
+        }
+
+        /// <summary>
+        /// The key holds the handler kind and catch type but no offset, so two handlers of the same
+        /// kind and type in one method share a key and only the first is ever removed.
+        /// </summary>
+        private string getHash(TypeDefinition type, MethodDefinition method, ExceptionHandler exh)
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.Append(type.FullName);
+            sb.Append("||");
+            sb.Append(method.Name);
+            sb.Append("||");
+            foreach (ParameterDefinition pDef in method.Parameters)
+            {
+                sb.Append(pDef.ParameterType);
+                sb.Append(pDef.Name);
+            }
+            sb.Append("||");
+            sb.Append(exh.Type.ToString());
+            sb.Append(exh.CatchType);
+            return sb.ToString();
+        }
+
+        // removes the body of the 'exhandler'
+        private void removeInstructions(MethodDefinition method, Instruction start, Instruction end)
+        {
+            CilWorker wrkr = method.Body.CilWorker;
+
+            Instruction nop = wrkr.Create(OpCodes.Nop);
+
+            Instruction curr = start;
+            Instruction next = curr.Next;
+
+            do
+            {
+                wrkr.Remove(curr);
+
+                curr = next;
+                next = curr.Next;
+            }
+            while (curr != end);
+        }
+    }
+}

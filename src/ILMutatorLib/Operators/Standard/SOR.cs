@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using Mono.Cecil;
+using Mono.Cecil.Cil;
+
+namespace ILMutatorLib.Operators.Standard
+{
+    /// <summary>
+    /// Shift Operator Replacement
+    /// </summary>
+    sealed class SOR : MutationStandardOperator
+    {
+        /// <summary>
+        /// Returns the first shift instruction and opcode pair not yet in applied, changing the
+        /// method in place; skips the module type, value types, interfaces and methods without a
+        /// body.
+        /// </summary>
+        protected override bool find(AssemblyDefinition asm, out string before, out string after, out MutationInfo mInfo)
+        {
+            before = null;
+            after = null;
+            mInfo = null;
+
+            List<OpCode> opcodes = new List<OpCode>(new OpCode[] { OpCodes.Shl, OpCodes.Shr });
+
+            ModuleDefinition module = asm.MainModule;
+            TypeDefinitionCollection types = module.Types;
+            foreach (TypeDefinition type in types)
+            {
+                if (type.FullName == "<Module>")
+                    continue;
+                if (type.IsValueType)
+                    continue;
+                if (type.IsInterface)
+                    continue;
+                MethodDefinitionCollection methods = type.Methods;
+                foreach (MethodDefinition method in methods)
+                {
+                    if (!method.HasBody)
+                        continue;
+                    foreach (Instruction instruction in method.Body.Instructions)
+                    {
+                        if (!opcodes.Contains(instruction.OpCode))
+                            continue;
+                        foreach (OpCode opcode in opcodes)
+                        {
+                            // Replacing an opcode with itself would make no mutant.
+                            if (instruction.OpCode == opcode)
+                                continue;
+                            if (applied.Contains(getHash(method, instruction, opcode)))
+                                continue;
+                            // The listing is taken before Replace so before and after show the
+                            // same method in both states.
+                            before = Helper.GetInstance().methodBody(method);
+                            CilWorker worker = method.Body.CilWorker;
+                            Instruction newInstruction = worker.Create(opcode);
+                            worker.Replace(instruction, newInstruction);
+                            after = Helper.GetInstance().methodBody(method);
+                            applied.Add(getHash(method, instruction, opcode));
+                            mInfo = new MutationInfo(method);
+                            return true;
+                        }
+                    }
+                }
+            }
+            return false;
+        }
+
+        public override string Info
+        {
+            get { return "Replace shift operator with other shift operator"; }
+        }
+
+        /// <summary>
+        /// Key is type, method, parameter types and names, instruction offset and new opcode, so
+        /// overloads and separate instructions give separate keys.
+        /// </summary>
+        private string getHash(MethodDefinition method, Instruction instruction, OpCode opcode)
+        {
+            StringBuilder sb = new StringBuilder();
+            sb.Append(method.DeclaringType.FullName);
+            sb.Append("||");
+            sb.Append(method.Name);
+            sb.Append("||");
+            foreach (ParameterDefinition param in method.Parameters)
+            {
+                sb.Append(param.ParameterType);
+                sb.Append(param.Name);
+            }
+            sb.Append("||");
+            sb.Append(instruction.Offset);
+            sb.Append("||");
+            sb.Append(opcode);
+            return sb.ToString();
+        }
+    }
+}
