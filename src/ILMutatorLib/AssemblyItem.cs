@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Mono.Cecil;
-using Mono.Cecil.Binary;
 using System.IO;
 using System.ComponentModel;
 
@@ -25,13 +24,13 @@ namespace ILMutatorLib
             m_location = location;
             try
             {
-                m_assembly = AssemblyFactory.GetAssembly(location);
-                if (m_assembly.Name.PublicKeyToken != null)
+                m_assembly = AssemblyDefinition.ReadAssembly(location);
+                if (m_assembly.Name.PublicKeyToken.Length > 0)
                 {
                     throw new MutatorException("Cannot load signed assembly");
                 }
             }
-            catch (ImageFormatException)
+            catch (BadImageFormatException)
             {
                 throw new MutatorException("Not valid .NET assembly");
             }
@@ -54,7 +53,7 @@ namespace ILMutatorLib
 
         public string Name
         {
-            get { return m_assembly.Name.Name + (m_assembly.Kind == AssemblyKind.Dll ? ".dll" : ".exe"); }
+            get { return m_assembly.Name.Name + (m_assembly.MainModule.Kind == ModuleKind.Dll ? ".dll" : ".exe"); }
         }
 
         public override string ToString()

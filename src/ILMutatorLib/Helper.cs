@@ -5,6 +5,8 @@ using System.Linq;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib
 {
@@ -69,11 +71,11 @@ namespace ILMutatorLib
             OpCode opCode = inst.OpCode;
             int index = -1;
 
-            // The Sequence of a parameter counts the implicit this slot, so it lines up with the
+            // Index + 1, the sequence of a parameter, counts the implicit this slot, so it lines up with the
             // short forms below and goes through the same HasThis adjustment.
             if (opCode == OpCodes.Ldarg || opCode == OpCodes.Ldarg_S)
             {
-                index = ((ParameterReference)(inst.Operand)).Sequence;
+                index = ((ParameterReference)(inst.Operand)).Index + 1;
             }
             else if (opCode == OpCodes.Ldarg_0)
             {
@@ -281,17 +283,9 @@ namespace ILMutatorLib
                 TypeDefinition type = getTypeDef(methodRef.DeclaringType);
                 if (type != null)
                 {
-                    // Matching is by name and parameter list; if nothing matches, constructors are
-                    // searched, since they live in a separate collection.
-                    md = type.Methods.GetMethod(methodRef.Name, methodRef.Parameters);
-
-                    if (md == null)
-                    {
-                        // The flag passed is the inverse of HasThis, so an instance reference
-                        // selects a non-static constructor. Returns null if neither lookup
-                        // matches.
-                        md = type.Constructors.GetConstructor(!methodRef.HasThis, methodRef.Parameters);
-                    }
+                    // Matching is by name and parameter list; constructors are in Methods too.
+                    // Returns null if nothing matches.
+                    md = MetadataResolver.GetMethod(type.Methods, methodRef);
                 }
             }
             return md;
@@ -351,7 +345,7 @@ namespace ILMutatorLib
         /// </summary>
         internal bool hasParameterlessConstructor(TypeDefinition type, out MethodDefinition baseClassconstructor)
         {
-            ConstructorCollection cc = type.Constructors;
+            IEnumerable<MethodDefinition> cc = type.GetConstructors();
             baseClassconstructor = null;
             // Returns the first instance constructor without parameters; type initializers are
             // skipped.
@@ -375,11 +369,11 @@ namespace ILMutatorLib
         internal Instruction createLdArg(MethodDefinition method, ParameterDefinition param)
         {
             Instruction loadInstruction;
-            int index = param.Sequence;
-            CilWorker cw = method.Body.CilWorker;
+            int index = param.Index + 1;
+            ILProcessor cw = method.Body.GetILProcessor();
 
-            // For a static method Sequence is one higher than the IL slot, so it is reduced; for
-            // example the first parameter of a static method has Sequence 1 and loads with
+            // For a static method Index + 1 is one higher than the IL slot, so it is reduced; for
+            // example the first parameter of a static method has index 1 and loads with
             // ldarg.0.
             if (method.IsStatic)
             {
@@ -451,7 +445,7 @@ namespace ILMutatorLib
 
             foreach (VariableDefinition variable in method.Body.Variables)
             {
-                sb.Append(variable.Name);
+                sb.Append(variable.ToString());
                 sb.Append(" - ");
                 sb.Append(variable.VariableType);
                 sb.AppendLine();
@@ -486,7 +480,7 @@ namespace ILMutatorLib
             }
             foreach (ExceptionHandler exceptionHandler in method.Body.ExceptionHandlers)
             {
-                sb.Append(exceptionHandler.Type + " " + exceptionHandler.CatchType);
+                sb.Append(exceptionHandler.HandlerType + " " + exceptionHandler.CatchType);
                 sb.AppendLine();
             }
             return sb.ToString();
@@ -671,7 +665,7 @@ namespace ILMutatorLib
         /// <summary>
         /// Metoda koja ispituje da li dana kolekcija parametara ima iste tipove u istom redu
         /// </summary>
-        internal bool sameParameters(ParameterDefinitionCollection params1, ParameterDefinitionCollection params2)
+        internal bool sameParameters(Collection<ParameterDefinition> params1, Collection<ParameterDefinition> params2)
         {
             // Types are compared by full name only; parameter names and modifiers are ignored.
             if (params1.Count != params2.Count)
@@ -737,7 +731,7 @@ namespace ILMutatorLib
                     // array and are skipped.
                     if (numberOfArgs - 1 < typeRefs.Length && typeRefs[numberOfArgs - 1] == null)
                     {
-                        typeRefs[numberOfArgs - 1] = ((MethodReference)index.Operand).ReturnType.ReturnType;
+                        typeRefs[numberOfArgs - 1] = ((MethodReference)index.Operand).MethodReturnType.ReturnType;
                     }
                     numberOfArgs--;
                     if (numberOfArgs == 0)
@@ -803,7 +797,7 @@ namespace ILMutatorLib
                         {
                             // Literal values are marked with a placeholder type named constant
                             // instead of their real numeric type.
-                            typeRefs[numberOfArgs - 1] = new TypeReference("constant", "constant", method.DeclaringType.Module, true);
+                            typeRefs[numberOfArgs - 1] = new TypeReference("constant", "constant", method.DeclaringType.Module, method.DeclaringType.Module, true);
                         }
 
                         numberOfArgs--;
@@ -817,7 +811,7 @@ namespace ILMutatorLib
                         //ako se radi o loadanju NULL za proizvoljni tip ćemo postaviti tip na NULL
                         if (numberOfArgs - 1 < typeRefs.Length && typeRefs[numberOfArgs - 1] == null)
                         {
-                            typeRefs[numberOfArgs - 1] = new TypeReference("NULL", "NULL", method.DeclaringType.Module, false);
+                            typeRefs[numberOfArgs - 1] = new TypeReference("NULL", "NULL", method.DeclaringType.Module, method.DeclaringType.Module, false);
                         }
 
                         numberOfArgs--;
@@ -852,7 +846,7 @@ namespace ILMutatorLib
                         {
                             // Any other instruction is assumed to push exactly one value and is
                             // typed as constant.
-                            typeRefs[numberOfArgs - 1] = new TypeReference("constant", "constant", method.DeclaringType.Module, true);
+                            typeRefs[numberOfArgs - 1] = new TypeReference("constant", "constant", method.DeclaringType.Module, method.DeclaringType.Module, true);
                         }
                         numberOfArgs--;
                         if (numberOfArgs == 0)

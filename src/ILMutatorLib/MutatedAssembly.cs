@@ -25,7 +25,7 @@ namespace ILMutatorLib {
         public MutatedAssembly(AssemblyDefinition asm, string location, string before, string after, MutationInfo mInfo) {
             m_asm = asm;
             m_location = location;
-            m_name = m_asm.Name.Name + (m_asm.Kind == AssemblyKind.Dll ? ".dll" : ".exe");
+            m_name = m_asm.Name.Name + (m_asm.MainModule.Kind == ModuleKind.Dll ? ".dll" : ".exe");
             m_srcListing = before;
             m_dstListing = after;
 
@@ -84,7 +84,7 @@ namespace ILMutatorLib {
         /// </summary>
         public void Save() {
             using (Stream fs = new FileStream(LocationName, FileMode.Create)) {
-                AssemblyFactory.SaveAssembly(m_asm, fs);
+                m_asm.Write(fs, new WriterParameters { WriteSymbols = m_asm.MainModule.HasSymbols });
             }
             using (StreamWriter sw = File.CreateText(LocationName+".src")) {
                 sw.Write(SourceListing);

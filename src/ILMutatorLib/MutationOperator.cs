@@ -35,14 +35,14 @@ namespace ILMutatorLib
 
             do
             {
-                AssemblyDefinition asm = AssemblyFactory.GetAssembly(asmLocation);
+                AssemblyDefinition asm = AssemblyDefinition.ReadAssembly(asmLocation);
                 // Symbols are loaded only when a .pdb sits next to the assembly and the allowPDB
                 // setting is true.
                 if (pdbExists(asmLocation, asm))
                 {
-                    PdbFactory pf = new PdbFactory();
-                    ISymbolReader symbolReader = pf.CreateReader(asm.MainModule, asmLocation);
-                    asm.MainModule.LoadSymbols(symbolReader);
+                    PdbReaderProvider pf = new PdbReaderProvider();
+                    ISymbolReader symbolReader = pf.GetSymbolReader(asm.MainModule, asmLocation);
+                    asm.MainModule.ReadSymbols(symbolReader);
                 }
 
                 string before, after;
@@ -100,8 +100,8 @@ namespace ILMutatorLib
             // ubacivanje informacija o asm u mInfo
             mInfo.AssemblyPath = location;
 
+            // Symbols read in Apply are written beside the mutant by mAsm.Save.
             MutatedAssembly mAsm = new MutatedAssembly(asm, asmLocation, before, after, mInfo);
-            if(pdbExists(location, asm)) asm.MainModule.SaveSymbols(asmLocation);
             mAsm.Save();
             return mAsm;
         }

@@ -1,4 +1,5 @@
 using Mono.Cecil;
+using Mono.Cecil.Rocks;
 using Cecil.Decompiler.Languages;
 using System.IO;
 using Cecil.Decompiler;
@@ -38,9 +39,9 @@ namespace ILMutatorLib
         /// </summary>
         private MethodDefinition getMethodFromAssembly(string asmPath)
         {
-            AssemblyDefinition assembly = AssemblyFactory.GetAssembly(asmPath);
-            TypeDefinition type = assembly.MainModule.Types[m_mutationInfo.TypeName];
-            foreach (MethodDefinition md in type.Methods)
+            AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(asmPath);
+            TypeDefinition type = assembly.MainModule.GetType(m_mutationInfo.TypeName);
+            foreach (MethodDefinition md in type.GetMethods())
             {
                 if (md.Name == m_mutationInfo.MethodName)
                     return md;

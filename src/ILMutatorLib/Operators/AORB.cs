@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators
 {
@@ -39,14 +41,14 @@ namespace ILMutatorLib.Operators
                     );
 
             ModuleDefinition module = asm.MainModule;
-            TypeDefinitionCollection types = module.Types;
+            Collection<TypeDefinition> types = module.Types;
 
             foreach (TypeDefinition type in types)
             {
                 if (type.FullName == "<Module>" || type.IsValueType || type.IsInterface)
                     continue;
                 
-                MethodDefinitionCollection methods = type.Methods;
+                IEnumerable<MethodDefinition> methods = type.GetMethods();
 
                 foreach (MethodDefinition method in methods)
                 {
@@ -78,7 +80,7 @@ namespace ILMutatorLib.Operators
                                     // Captured before Replace so the snapshot shows the original
                                     // operator.
                                     before = Helper.GetInstance().methodBody(method);
-                                    CilWorker worker = method.Body.CilWorker;
+                                    ILProcessor worker = method.Body.GetILProcessor();
                                     Instruction newInstruction = worker.Create(opCode);
                                     worker.Replace(inst, newInstruction);
                                     after = Helper.GetInstance().methodBody(method);

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators
 {
@@ -14,7 +17,7 @@ namespace ILMutatorLib.Operators
         /// <summary>
         /// Metoda koja pronalazi instrukcije koje su ldftn <br/>
         /// Ukoliko je ispunjen uvjet da je ldftn u instrukcijama za event handler metode, zamjenjuje istu <br/>
-        /// Promjena se primjenjuje kroz CilWorker
+        /// Promjena se primjenjuje kroz ILProcessor
         /// </summary>
         protected override bool find(AssemblyDefinition asm, out string before, out string after, out MutationInfo mInfo)
         {
@@ -22,19 +25,19 @@ namespace ILMutatorLib.Operators
             after = null;
             mInfo = null;
             ModuleDefinition md = asm.MainModule;
-            TypeDefinitionCollection tdc = md.Types;
+            Collection<TypeDefinition> tdc = md.Types;
             foreach (TypeDefinition td in tdc)
             {
                 // <Module>, value types and interfaces are skipped; only classes are searched for
                 // subscriptions.
                 if (!(td.FullName == "<Module>" || td.IsValueType || td.IsInterface))
                 {
-                    MethodDefinitionCollection mdc = td.Methods;
+                    IEnumerable<MethodDefinition> mdc = td.GetMethods();
                     foreach (MethodDefinition mdef in mdc)
                     {
                         if (mdef.HasBody)
                         {
-                            InstructionCollection ic = mdef.Body.Instructions;
+                            Collection<Instruction> ic = mdef.Body.Instructions;
                             foreach (Instruction instruction in ic)
                             {
                                 //1. instrukcija iza koja treba doći metoda je newobj instrukcija
@@ -54,7 +57,7 @@ namespace ILMutatorLib.Operators
                                     
                                     if (replacingMethodDefinition != null)
                                     {
-                                        CilWorker cw = mdef.Body.CilWorker;
+                                        ILProcessor cw = mdef.Body.GetILProcessor();
                                         Instruction replacedInstruction = cw.Create(OpCodes.Ldftn, replacingMethodDefinition);
 
 
@@ -96,7 +99,7 @@ namespace ILMutatorLib.Operators
             // Candidates come only from the type that declares the original handler.
             TypeReference typeRef = eventHandlerMethodDefinition.DeclaringType;
             TypeDefinition typeDef = Helper.GetInstance().getTypeDef(typeRef);
-            foreach (MethodDefinition method in typeDef.Methods)
+            foreach (MethodDefinition method in typeDef.GetMethods())
             {
                 // Compared by reference; the original handler is never chosen as its own
                 // replacement.

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators
 {
@@ -20,20 +23,20 @@ namespace ILMutatorLib.Operators
             after = null;
             mInfo = null;
             ModuleDefinition module = asm.MainModule;
-            TypeDefinitionCollection types = module.Types;
+            Collection<TypeDefinition> types = module.Types;
 
             foreach (TypeDefinition type in types)
             {
                 if (type.FullName == "<Module>" || type.IsValueType || type.IsInterface)
                     continue;
 
-                MethodDefinitionCollection methods = type.Methods;
+                IEnumerable<MethodDefinition> methods = type.GetMethods();
 
                 foreach (MethodDefinition method in methods)
                 {
                     if (method.HasBody)
                     {
-                        InstructionCollection instructions = method.Body.Instructions;
+                        Collection<Instruction> instructions = method.Body.Instructions;
                         foreach (Instruction inst in instructions)
                         {
                             // Only a newobj of a MulticastDelegate subclass that directly follows
@@ -54,7 +57,7 @@ namespace ILMutatorLib.Operators
                                     MethodDefinition md = getSimilarMD(method, prev, methodDefinition);
                                     if (md != null)
                                     {
-                                        CilWorker worker = method.Body.CilWorker;
+                                        ILProcessor worker = method.Body.GetILProcessor();
                                         // The ldftn keeps its size when only the method token
                                         // changes, so the offset used in the key stays valid.
                                         Instruction pts = worker.Create(OpCodes.Ldftn, md);
@@ -94,7 +97,7 @@ namespace ILMutatorLib.Operators
         {
             TypeReference typeRef = methodDefinition.DeclaringType;
             TypeDefinition typeDef = Helper.GetInstance().getTypeDef(typeRef);
-            foreach (MethodDefinition m in typeDef.Methods)
+            foreach (MethodDefinition m in typeDef.GetMethods())
             {
                 if (methodDefinition != m
                     && Helper.GetInstance().sameParameters(methodDefinition.Parameters, m.Parameters)

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators
 {
@@ -23,7 +26,7 @@ namespace ILMutatorLib.Operators
             mInfo = null;
 
             ModuleDefinition md = asm.MainModule;
-            TypeDefinitionCollection tdc = md.Types;
+            Collection<TypeDefinition> tdc = md.Types;
             foreach (TypeDefinition typeDef in tdc)
             {
                 String typeName = typeDef.FullName;
@@ -33,7 +36,7 @@ namespace ILMutatorLib.Operators
                     continue;
                 }
 
-                MethodDefinitionCollection methods = typeDef.Methods;
+                IEnumerable<MethodDefinition> methods = typeDef.GetMethods();
                 foreach (MethodDefinition method in methods)
                 {
                     // Event add accessors are skipped because their own Delegate.Combine is how
@@ -42,7 +45,7 @@ namespace ILMutatorLib.Operators
                     {
                         continue;
                     }
-                    InstructionCollection ic = method.Body.Instructions;
+                    Collection<Instruction> ic = method.Body.Instructions;
                     Instruction mE1 = null;
                     MethodReference mI1 = null;
                     Instruction mE2 = null;
@@ -70,7 +73,7 @@ namespace ILMutatorLib.Operators
                                 // method is swapped only once across calls.
                                 if (mI2 != null && !applied.Contains(getHash(method, mE1, mE2)))
                                 {
-                                    CilWorker cw = method.Body.CilWorker;
+                                    ILProcessor cw = method.Body.GetILProcessor();
                                     before = Helper.GetInstance().methodBody(method);
                                     // Swaps the two ldftn instructions so the targets are combined
                                     // in the opposite order.

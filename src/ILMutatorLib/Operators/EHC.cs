@@ -1,5 +1,7 @@
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -22,14 +24,14 @@ namespace ILMutatorLib.Operators
             mInfo = null;
 
             ModuleDefinition moduleDef = asm.MainModule;
-            TypeDefinitionCollection typeDefinitions = moduleDef.Types;
+            Collection<TypeDefinition> typeDefinitions = moduleDef.Types;
             foreach (TypeDefinition typeImpl in typeDefinitions)
             {
                 // The "<Module>" type, value types and interfaces are skipped and never mutated.
                 if (typeImpl.FullName == "<Module>" || typeImpl.IsValueType || typeImpl.IsInterface)
                     continue;
 
-                MethodDefinitionCollection methods = typeImpl.Methods;
+                IEnumerable<MethodDefinition> methods = typeImpl.GetMethods();
                 foreach (MethodDefinition methodImpl in methods)
                 {
                     if (!methodImpl.HasBody)
@@ -39,7 +41,7 @@ namespace ILMutatorLib.Operators
                     foreach (ExceptionHandler exh in methodImpl.Body.ExceptionHandlers)
                     {
                         // Only catch handler
-                        if (exh.Type != ExceptionHandlerType.Catch)
+                        if (exh.HandlerType != ExceptionHandlerType.Catch)
                             continue;
 
                         Instruction handlerStart = exh.HandlerStart;
@@ -67,7 +69,7 @@ namespace ILMutatorLib.Operators
                         // =============== MUTATION ================
 
                         before = Helper.GetInstance().methodBody(methodImpl);
-                        CilWorker wrkr = methodImpl.Body.CilWorker;
+                        ILProcessor wrkr = methodImpl.Body.GetILProcessor();
 
                         // create new exception and throw it
                         Instruction newException = wrkr.Create(OpCodes.Newobj, 
@@ -85,7 +87,7 @@ namespace ILMutatorLib.Operators
                         while (removable != handlerEnd)
                         {
                             wrkr.Remove(removable);
-                            removable = removable.Next;
+                            removable = throwInstr.Next;
                         }
 
                         // ============= END MUTATION =============

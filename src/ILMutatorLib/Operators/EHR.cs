@@ -1,5 +1,7 @@
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -22,21 +24,21 @@ namespace ILMutatorLib.Operators
             mInfo = null;
 
             ModuleDefinition module = asm.MainModule;
-            TypeDefinitionCollection types = module.Types;
+            Collection<TypeDefinition> types = module.Types;
             foreach (TypeDefinition type in types)
             {
                 if (type.FullName == "<Module>" || type.IsValueType || type.IsInterface)
                     continue;
 
-                MethodDefinitionCollection methods = type.Methods;
+                IEnumerable<MethodDefinition> methods = type.GetMethods();
                 foreach (MethodDefinition method in methods)
                 {
                     if (!method.HasBody)
                         continue;
-                    ExceptionHandlerCollection exhandlers = method.Body.ExceptionHandlers;
+                    Collection<ExceptionHandler> exhandlers = method.Body.ExceptionHandlers;
 
                     // If there is only one generic exception handler then skip
-                    if (exhandlers.Count == 1 && exhandlers[0].Type == ExceptionHandlerType.Catch)
+                    if (exhandlers.Count == 1 && exhandlers[0].HandlerType == ExceptionHandlerType.Catch)
                         continue;
 
                     // Find an exception handler that was not mutated yet 
@@ -95,7 +97,7 @@ namespace ILMutatorLib.Operators
                 sb.Append(pDef.Name);
             }
             sb.Append("||");
-            sb.Append(exh.Type.ToString());
+            sb.Append(exh.HandlerType.ToString());
             sb.Append(exh.CatchType);
             return sb.ToString();
         }
@@ -103,7 +105,7 @@ namespace ILMutatorLib.Operators
         // removes the body of the 'exhandler'
         private void removeInstructions(MethodDefinition method, Instruction start, Instruction end)
         {
-            CilWorker wrkr = method.Body.CilWorker;
+            ILProcessor wrkr = method.Body.GetILProcessor();
 
             Instruction nop = wrkr.Create(OpCodes.Nop);
 

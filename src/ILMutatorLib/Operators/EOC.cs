@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators
 {
@@ -28,7 +30,7 @@ namespace ILMutatorLib.Operators
             after = null;
             mInfo = null;
             ModuleDefinition module = asm.MainModule;
-            TypeDefinitionCollection types = module.Types;
+            Collection<TypeDefinition> types = module.Types;
             // Object.Equals(object) is imported once into the main module and reused. Equals, like
             // ceq and op_Equality, pops two operands and pushes one result, so the stack shape is
             // kept. If the first operand is null at run time, the mutated callvirt throws
@@ -42,17 +44,17 @@ namespace ILMutatorLib.Operators
                 if (type.FullName == "<Module>" || type.IsValueType || type.IsInterface)
                     continue;
 
-                MethodDefinitionCollection methods = type.Methods;
+                IEnumerable<MethodDefinition> methods = type.GetMethods();
 
                 foreach (MethodDefinition method in methods)
                 {
                     if (method.HasBody)
                     {
-                        InstructionCollection instructions = method.Body.Instructions;
+                        Collection<Instruction> instructions = method.Body.Instructions;
                         foreach (Instruction inst in instructions)
                         {
 
-                            CilWorker worker = method.Body.CilWorker;
+                            ILProcessor worker = method.Body.GetILProcessor();
                             if (inst.OpCode == OpCodes.Ceq)
                             {
                                 IList<TypeReference> list = Helper.GetInstance().getTypeRefForArgs(method, inst);
@@ -162,7 +164,7 @@ namespace ILMutatorLib.Operators
             if (def.IsInterface)
                 return result;
            
-            MethodDefinition[] methods = def.Methods.GetMethod("op_Equality");
+            MethodDefinition[] methods = def.Methods.Where(m => m.Name == "op_Equality").ToArray();
             if (methods != null && methods.Length > 0)
             { 
                 result = methods[0];
@@ -174,7 +176,7 @@ namespace ILMutatorLib.Operators
                     baseDef.FullName != "System.Object";
                     baseDef = Helper.GetInstance().getBaseType(baseDef))
                 {
-                    methods = baseDef.Methods.GetMethod("op_Equality");
+                    methods = baseDef.Methods.Where(m => m.Name == "op_Equality").ToArray();
                     if (methods != null && methods.Length > 0)
                     {
                         result = methods[0];

@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators
 {
@@ -32,14 +35,14 @@ namespace ILMutatorLib.Operators
             after = null;
             mInfo = null;
             ModuleDefinition module = asm.MainModule;
-            TypeDefinitionCollection types = module.Types;
+            Collection<TypeDefinition> types = module.Types;
 
             foreach (TypeDefinition type in types)
             {
                 if (type.FullName == "<Module>" || type.IsValueType || type.IsInterface)
                     continue;
 
-                ConstructorCollection constructors = type.Constructors;
+                IEnumerable<MethodDefinition> constructors = type.GetConstructors();
 
                 foreach (MethodDefinition constructor in constructors)
                 {
@@ -76,7 +79,7 @@ namespace ILMutatorLib.Operators
             if (!constructor.HasBody)
                 return false;
 
-            InstructionCollection instructions = constructor.Body.Instructions;
+            Collection<Instruction> instructions = constructor.Body.Instructions;
             
             foreach (Instruction inst in instructions)
             {
@@ -88,7 +91,7 @@ namespace ILMutatorLib.Operators
                         out numberOfParams, out baseParameterlessConstructor))
                     {
                         m_src = Helper.GetInstance().methodBody(constructor);
-                        CilWorker worker = constructor.Body.CilWorker;
+                        ILProcessor worker = constructor.Body.GetILProcessor();
                         Instruction nop = worker.Create(OpCodes.Nop);
                         // The operand is swapped first. The argument pushes are removed below so
                         // that the stack holds only the instance when the parameterless
@@ -100,7 +103,7 @@ namespace ILMutatorLib.Operators
                         // relies on an ldarg.0 preceding the call.
                         for (pushTheFirstVarOnTopOfTheStack = inst.Previous;
                             pushTheFirstVarOnTopOfTheStack.OpCode != OpCodes.Ldarg_0; 
-                            pushTheFirstVarOnTopOfTheStack = pushTheFirstVarOnTopOfTheStack.Previous)
+                            pushTheFirstVarOnTopOfTheStack = nop.Previous)
                         {
                             worker.Replace(pushTheFirstVarOnTopOfTheStack, nop);
                         }
@@ -123,7 +126,7 @@ namespace ILMutatorLib.Operators
 
             TypeDefinition baseTypeDef = Helper.GetInstance().getTypeDef(baseType);
 
-            ConstructorCollection constructors = baseTypeDef.Constructors;
+            List<MethodDefinition> constructors = baseTypeDef.GetConstructors().ToList();
             
             bool hasParameterlessConstructor = false;
             bool hasSimilarParameterfulConstructor = false;

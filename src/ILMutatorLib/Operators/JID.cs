@@ -1,8 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators
 {
@@ -29,7 +32,7 @@ namespace ILMutatorLib.Operators
             after = null;
             mInfo = null;
             ModuleDefinition md = asm.MainModule;
-            TypeDefinitionCollection tdc = md.Types;
+            Collection<TypeDefinition> tdc = md.Types;
             foreach (TypeDefinition typeDef in tdc)
             {
                 String typeName = typeDef.FullName;
@@ -39,11 +42,11 @@ namespace ILMutatorLib.Operators
                 }
 
                 TypeReference typeBaseType = typeDef.BaseType;
-                FieldDefinitionCollection fields = typeDef.Fields;
-                ConstructorCollection typeConstructors = typeDef.Constructors;
+                Collection<FieldDefinition> fields = typeDef.Fields;
+                List<MethodDefinition> typeConstructors = typeDef.GetConstructors().ToList();
                 // The static parameterless constructor, that is the type initializer. It is null
                 // when the type has none.
-                MethodDefinition typeDefConstructorWithDefaultParameters = typeConstructors.GetConstructor(true, new Type[] { });
+                MethodDefinition typeDefConstructorWithDefaultParameters = typeDef.GetStaticConstructor();
                 if (typeConstructors.Count == 0)
                 {
                     continue;
@@ -118,8 +121,8 @@ namespace ILMutatorLib.Operators
         /// </summary>
         bool existsAssignment(FieldDefinition field, MethodDefinition constructor, TypeReference typeBaseType)
         {
-            InstructionCollection ic = constructor.Body.Instructions;
-            CilWorker cw = constructor.Body.CilWorker;
+            Collection<Instruction> ic = constructor.Body.Instructions;
+            ILProcessor cw = constructor.Body.GetILProcessor();
             foreach (Instruction inst in ic)
             {
                 if (inst.OpCode == OpCodes.Call
@@ -176,8 +179,8 @@ namespace ILMutatorLib.Operators
         /// </summary>
         bool mutateStaticField(FieldDefinition field, MethodDefinition constructor)
         {
-            InstructionCollection ic = constructor.Body.Instructions;
-            CilWorker cw = constructor.Body.CilWorker;
+            Collection<Instruction> ic = constructor.Body.Instructions;
+            ILProcessor cw = constructor.Body.GetILProcessor();
             foreach (Instruction inst in ic)
             {
                 Instruction first = inst;

@@ -1,5 +1,7 @@
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -28,19 +30,19 @@ namespace ILMutatorLib.Operators
             });
 
             ModuleDefinition module = asm.MainModule;
-            TypeDefinitionCollection types = module.Types;
+            Collection<TypeDefinition> types = module.Types;
             
             foreach (TypeDefinition type in types)
             {
                 if (type.FullName == "<Module>" || type.IsValueType || type.IsInterface)
                     continue;
 
-                MethodDefinitionCollection methods = type.Methods;
+                IEnumerable<MethodDefinition> methods = type.GetMethods();
                 foreach (MethodDefinition method in methods)
                 {
                     if (!method.HasBody)
                         continue;
-                    InstructionCollection instructions = method.Body.Instructions;
+                    Collection<Instruction> instructions = method.Body.Instructions;
 
                     foreach (Instruction instr in instructions)
                     {
@@ -57,7 +59,7 @@ namespace ILMutatorLib.Operators
                                 // =============== MUTATION ================
 
                                 before = Helper.GetInstance().methodBody(method);
-                                CilWorker methodWrkr = method.Body.CilWorker;
+                                ILProcessor methodWrkr = method.Body.GetILProcessor();
                                 Instruction mutated = methodWrkr.Create(opCode);
                                 // Replace swaps the instruction in place, and the stack effect is
                                 // the same because all three take two values and push one.

@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators
 {
@@ -31,7 +34,7 @@ namespace ILMutatorLib.Operators
             mInfo = null;
 
             ModuleDefinition module = asm.MainModule;
-            TypeDefinitionCollection types = module.Types;
+            Collection<TypeDefinition> types = module.Types;
             foreach (TypeDefinition type in types)
             {
                 if (type.FullName == "<Module>")
@@ -40,14 +43,14 @@ namespace ILMutatorLib.Operators
                     continue;
                 if (type.IsInterface)
                     continue;
-                MethodDefinitionCollection methods = type.Methods;
+                IEnumerable<MethodDefinition> methods = type.GetMethods();
                 foreach (MethodDefinition method in methods)
                 {
                     if (!method.HasBody)
                         continue;
                     if (hasVariableNumberOfParameters(method))
                         continue;
-                    MethodDefinition[] matchingMethods = methods.GetMethod(method.Name);
+                    MethodDefinition[] matchingMethods = methods.Where(m => m.Name == method.Name).ToArray();
                     if (matchingMethods != null && matchingMethods.Length > 1)
                     {
                         foreach (MethodDefinition foundedMethod in matchingMethods)
@@ -64,16 +67,16 @@ namespace ILMutatorLib.Operators
                             if ((method.IsStatic && !foundedMethod.IsStatic) || 
                                 (!method.IsStatic && foundedMethod.IsStatic))
                                 continue;
-                            if (method.ReturnType.ReturnType.FullName != foundedMethod.ReturnType.ReturnType.FullName)
+                            if (method.MethodReturnType.ReturnType.FullName != foundedMethod.MethodReturnType.ReturnType.FullName)
                                 continue;
                             // Skipped when the overload already calls this method, because routing
                             // back to it would make the two call each other.
                             if (callsMethod(foundedMethod, method)) 
                                 continue;
-                            List<ParameterDefinitionCollection> newParams = checkParams(method.Parameters, foundedMethod.Parameters);
+                            List<Collection<ParameterDefinition>> newParams = checkParams(method.Parameters, foundedMethod.Parameters);
                             if (newParams.Count == 0)
                                 continue;
-                            foreach (ParameterDefinitionCollection pc in newParams)
+                            foreach (Collection<ParameterDefinition> pc in newParams)
                             {
                                 string hash = getHash(method, foundedMethod, pc);
                                 if (applied.Contains(hash))
@@ -98,11 +101,11 @@ namespace ILMutatorLib.Operators
         /// of the old first instruction, then removes the old code from there on.
         /// </summary>
         private void insertInstructions(MethodDefinition method, MethodDefinition foundedMethod, 
-            ParameterDefinitionCollection parameters)
+            Collection<ParameterDefinition> parameters)
         {
             m_src = Helper.GetInstance().methodBody(method);
             bool bothStatic = (method.IsStatic && foundedMethod.IsStatic);
-            CilWorker worker = method.Body.CilWorker;
+            ILProcessor worker = method.Body.GetILProcessor();
             // Assumes the body has at least one instruction to insert before.
             Instruction first = method.Body.Instructions[0];
             if (!bothStatic)
@@ -125,7 +128,7 @@ namespace ILMutatorLib.Operators
                         while (tmp != null)
                         {
                             worker.Remove(tmp);
-                            tmp = tmp.Next;
+                            tmp = FoundRet.Next;
                         }
                         m_dst = Helper.GetInstance().methodBody(method);
                     }
@@ -138,8 +141,8 @@ namespace ILMutatorLib.Operators
         /// allowed, and keeps those whose types match position by position. E.g. 3 parameters into
         /// 2 slots gives 3^2 = 9 candidates.
         /// </summary>
-        private List<ParameterDefinitionCollection> checkParams(ParameterDefinitionCollection methodParams,
-            ParameterDefinitionCollection foundedMethodParams)
+        private List<Collection<ParameterDefinition>> checkParams(Collection<ParameterDefinition> methodParams,
+            Collection<ParameterDefinition> foundedMethodParams)
         {
             int foundedCount = foundedMethodParams.Count;
             int methodCount = methodParams.Count;
@@ -163,11 +166,11 @@ namespace ILMutatorLib.Operators
                     }
                 }
             }
-            List<ParameterDefinitionCollection> availableCollections = new List<ParameterDefinitionCollection>();
+            List<Collection<ParameterDefinition>> availableCollections = new List<Collection<ParameterDefinition>>();
             for (int i = 0; i < num; i++)
             {
                 bool ok = true;
-                ParameterDefinitionCollection pdc = new ParameterDefinitionCollection(methodParams.Container);
+                Collection<ParameterDefinition> pdc = new Collection<ParameterDefinition>();
                 for (int j = 0; j < foundedCount; j++)
                 {
                     if (matrix[i, j].ParameterType.FullName == foundedMethodParams[j].ParameterType.FullName)
@@ -221,7 +224,7 @@ namespace ILMutatorLib.Operators
         /// applied only once.
         /// </summary>
         private string getHash(MethodDefinition method, MethodDefinition foundedMethod,
-            ParameterDefinitionCollection parameters)
+            Collection<ParameterDefinition> parameters)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append(method.DeclaringType.FullName);

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators
 {
@@ -28,7 +30,7 @@ namespace ILMutatorLib.Operators
             mInfo = null;
 
             ModuleDefinition md = asm.MainModule;
-            TypeDefinitionCollection tdc = md.Types;
+            Collection<TypeDefinition> tdc = md.Types;
             foreach (TypeDefinition typeDef in tdc)
             {
                 String typeName = typeDef.FullName;
@@ -37,7 +39,7 @@ namespace ILMutatorLib.Operators
                     continue;
                 }
 
-                MethodDefinitionCollection methods = typeDef.Methods;
+                IEnumerable<MethodDefinition> methods = typeDef.GetMethods();
                 foreach (MethodDefinition method in methods)
                 {
                     if (!method.HasBody)
@@ -50,7 +52,7 @@ namespace ILMutatorLib.Operators
                     {
                         continue;
                     }
-                    InstructionCollection ic = body.Instructions;
+                    Collection<Instruction> ic = body.Instructions;
                     foreach (Instruction inst in ic)
                     {
                         int storeIndex;
@@ -61,7 +63,7 @@ namespace ILMutatorLib.Operators
                             && Helper.GetInstance().opCodeIsLocalVariableStoring(inst.Next, out storeIndex))
                         {
                             // check if newobj is followed by a variable storage operator
-                            VariableDefinitionCollection vds = method.Body.Variables;
+                            Collection<VariableDefinition> vds = method.Body.Variables;
                             // check, if this object is stored to a variable
                             if (vds[storeIndex].VariableType == ((MethodReference)inst.Operand).DeclaringType)
                             {
@@ -116,7 +118,7 @@ namespace ILMutatorLib.Operators
                 sb.Append(pd.Name);
             }
             sb.Append("||");
-            sb.Append(variable.Name);
+            sb.Append(variable.ToString());
             sb.Append("||");
             sb.Append(baseClass.FullName);
             return sb.ToString();

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators
 {
@@ -24,7 +26,7 @@ namespace ILMutatorLib.Operators
             List<OpCode> opcodes = new List<OpCode>(new OpCode[] { OpCodes.Cgt, OpCodes.Clt });
 
             ModuleDefinition module = asm.MainModule;
-            TypeDefinitionCollection types = module.Types;
+            Collection<TypeDefinition> types = module.Types;
             foreach (TypeDefinition type in types)
             {
                 if (type.FullName == "<Module>")
@@ -33,7 +35,7 @@ namespace ILMutatorLib.Operators
                     continue;
                 if (type.IsInterface)
                     continue;
-                MethodDefinitionCollection methods = type.Methods;
+                IEnumerable<MethodDefinition> methods = type.GetMethods();
                 foreach (MethodDefinition method in methods)
                 {
                     if (!method.HasBody)
@@ -49,7 +51,7 @@ namespace ILMutatorLib.Operators
                             if (applied.Contains(getHash(method, instruction, opcode)))
                                 continue;
                             before = Helper.GetInstance().methodBody(method);
-                            CilWorker worker = method.Body.CilWorker;
+                            ILProcessor worker = method.Body.GetILProcessor();
                             Instruction newInstruction = worker.Create(opcode);
                             worker.Replace(instruction, newInstruction);
                             after = Helper.GetInstance().methodBody(method);

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Text;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
+using Mono.Cecil.Rocks;
+using Mono.Collections.Generic;
 
 namespace ILMutatorLib.Operators.Standard
 {
@@ -25,7 +27,7 @@ namespace ILMutatorLib.Operators.Standard
             List<OpCode> opcodes = new List<OpCode>(new OpCode[] { OpCodes.Shl, OpCodes.Shr });
 
             ModuleDefinition module = asm.MainModule;
-            TypeDefinitionCollection types = module.Types;
+            Collection<TypeDefinition> types = module.Types;
             foreach (TypeDefinition type in types)
             {
                 if (type.FullName == "<Module>")
@@ -34,7 +36,7 @@ namespace ILMutatorLib.Operators.Standard
                     continue;
                 if (type.IsInterface)
                     continue;
-                MethodDefinitionCollection methods = type.Methods;
+                IEnumerable<MethodDefinition> methods = type.GetMethods();
                 foreach (MethodDefinition method in methods)
                 {
                     if (!method.HasBody)
@@ -53,7 +55,7 @@ namespace ILMutatorLib.Operators.Standard
                             // The listing is taken before Replace so before and after show the
                             // same method in both states.
                             before = Helper.GetInstance().methodBody(method);
-                            CilWorker worker = method.Body.CilWorker;
+                            ILProcessor worker = method.Body.GetILProcessor();
                             Instruction newInstruction = worker.Create(opcode);
                             worker.Replace(instruction, newInstruction);
                             after = Helper.GetInstance().methodBody(method);
