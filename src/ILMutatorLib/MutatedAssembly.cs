@@ -63,7 +63,7 @@ namespace ILMutatorLib {
         /// </summary>
         public string OperatorName {
             get {
-                string res = m_location.Substring(m_location.LastIndexOf("\\") + 1);
+                string res = m_location.Substring(m_location.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                 if (m_isKilled)
                     res += " (killed)";
                 return res;
