@@ -15,7 +15,8 @@ namespace ILMutatorLib
             peVerify.StartInfo.UseShellExecute = false;
             peVerify.StartInfo.CreateNoWindow = true;
             peVerify.StartInfo.RedirectStandardOutput = true;
-            peVerify.StartInfo.FileName = @".\PEVerify\PEVerify.exe";
+            // Made full, since Mono looks a relative name up on PATH.
+            peVerify.StartInfo.FileName = Path.GetFullPath(@".\PEVerify\PEVerify.exe");
             peVerify.StartInfo.Arguments = "\"" + location + "\"";
         }
 
