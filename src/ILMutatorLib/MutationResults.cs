@@ -45,7 +45,7 @@ namespace ILMutatorLib
             }
             string time = this.TimeOfStart.ToLongTimeString();
             time = time.Replace(":", "");
-            string output = @".\mutation_results\" + this.TimeOfStart.ToShortDateString() + "_" + time + ".xml";
+            string output = @".\mutation_results\" + this.TimeOfStart.ToString("yyyy-MM-dd") + "_" + time + ".xml";
             FileStream file = new FileStream(output, FileMode.Create);
             using (file)
             {

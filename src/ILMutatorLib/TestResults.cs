@@ -41,11 +41,11 @@ namespace ILMutatorLib
             {
                 Directory.CreateDirectory("tests_results");
             }
-            // Colons are removed from the time so it can go into a file name; the date format
-            // depends on the current culture.
+            // Colons are removed from the time so it can go into a file name; the date is written
+            // as yyyy-MM-dd, so no date separator of the current culture can split the name.
             string time = this.TimeOfStart.ToLongTimeString();
             time = time.Replace(":", "");
-            string output = @".\tests_results\" + this.TimeOfStart.ToShortDateString() + "_" + time + ".xml";
+            string output = @".\tests_results\" + this.TimeOfStart.ToString("yyyy-MM-dd") + "_" + time + ".xml";
             // FileMode.Create overwrites any earlier report whose start time gives the same name.
             FileStream file = new FileStream(output, FileMode.Create);
             using (file)
