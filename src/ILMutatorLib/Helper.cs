@@ -71,8 +71,8 @@ namespace ILMutatorLib
             OpCode opCode = inst.OpCode;
             int index = -1;
 
-            // Index + 1, the sequence of a parameter, counts the implicit this slot, so it lines up with the
-            // short forms below and goes through the same HasThis adjustment.
+            // Index + 1, the sequence of a parameter, counts the implicit this slot, so it lines up
+            // with the short forms below and goes through the same HasThis adjustment.
             if (opCode == OpCodes.Ldarg || opCode == OpCodes.Ldarg_S)
             {
                 index = ((ParameterReference)(inst.Operand)).Index + 1;
