@@ -52,6 +52,14 @@ namespace Samples
     }
 
     /// <summary>
+    /// A multi-dimensional array built with a newobj whose type has no definition to look up.
+    /// </summary>
+    public class Grid
+    {
+        public static int[,] Make() { return new int[2, 2]; }
+    }
+
+    /// <summary>
     /// Two methods combined into one local delegate (DMO).
     /// </summary>
     public class Pipeline

@@ -46,7 +46,7 @@ namespace ILMutatorLib.Operators
                                 MethodReference methodRef = inst.Operand as MethodReference;
                                 TypeReference typeRef = methodRef.DeclaringType;
                                 TypeDefinition baseType = Helper.GetInstance().getBaseType(typeRef);
-                                if (baseType.FullName.Equals("System.MulticastDelegate")
+                                if (baseType != null && baseType.FullName.Equals("System.MulticastDelegate")
                                     && inst.Previous.OpCode == OpCodes.Ldftn)
                                 {
 
