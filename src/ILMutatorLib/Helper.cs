@@ -373,7 +373,7 @@ namespace ILMutatorLib
             ILProcessor cw = method.Body.GetILProcessor();
 
             // For a static method Index + 1 is one higher than the IL slot, so it is reduced; for
-            // example the first parameter of a static method has index 1 and loads with
+            // example the first parameter of a static method gives Index + 1 = 1 and loads with
             // ldarg.0.
             if (method.IsStatic)
             {
