@@ -71,11 +71,12 @@ namespace ILMutatorLib
             OpCode opCode = inst.OpCode;
             int index = -1;
 
-            // Index + 1, the sequence of a parameter, counts the implicit this slot, so it lines up
-            // with the short forms below and goes through the same HasThis adjustment.
+            // The Sequence of a parameter is its argument slot, which counts the implicit this only
+            // when there is one, so it lines up with the short forms below and goes through the
+            // same HasThis adjustment.
             if (opCode == OpCodes.Ldarg || opCode == OpCodes.Ldarg_S)
             {
-                index = ((ParameterReference)(inst.Operand)).Index + 1;
+                index = ((ParameterDefinition)(inst.Operand)).Sequence;
             }
             else if (opCode == OpCodes.Ldarg_0)
             {
@@ -492,6 +493,11 @@ namespace ILMutatorLib
         internal TypeDefinition getTypeDef(TypeReference typeRef)
         {
             TypeDefinition td = null;
+            // A generic instance, such as Base<int>, is looked up as its generic type.
+            if (typeRef is GenericInstanceType)
+            {
+                typeRef = typeRef.GetElementType();
+            }
             // Types defined in the loaded modules are returned as they are; references are
             // resolved through the shared resolver.
             if (typeRef is TypeDefinition)
@@ -720,9 +726,9 @@ namespace ILMutatorLib
             // nearest the call pushed the last argument.
             TypeReference[] typeRefs = new TypeReference[numberOfArgs];
             // The loop assumes a previous instruction exists and stops early once every argument
-            // has been matched.
+            // has been matched; with no arguments it does not run.
             Instruction index = inst.Previous;
-            do
+            while (numberOfArgs > 0)
             {
                 if (index.OpCode == OpCodes.Call || index.OpCode == OpCodes.Callvirt)
                 {
@@ -858,7 +864,6 @@ namespace ILMutatorLib
                 }
                 index = index.Previous;
             }
-            while (numberOfArgs > 0);
 
             args.AddRange(typeRefs);
             return args;

@@ -32,7 +32,8 @@ namespace ILMutatorLib.Tests
 
         /// <summary>
         /// Each "|"-separated part is what the diff of one mutant, in the order made, must hold; "&"
-        /// separates pieces of it that need not stand together.
+        /// separates pieces of it that need not stand together, and a piece after "!" it must not
+        /// hold.
         /// </summary>
         [Theory]
         [InlineData("AORB", "-add\n+sub|-add\n+mul|-add\n+div")]
@@ -46,15 +47,20 @@ namespace ILMutatorLib.Tests
             + "|-ldftn System.Void Samples.Pipeline::Second()\n+ldftn System.Void Samples.Pipeline::First()")]
         [InlineData("DMO", "-ldftn System.Void Samples.Pipeline::First()\n+ldftn System.Void Samples.Pipeline::Second()")]
         [InlineData("EHC", "+newobj System.Void System.FormatException::.ctor()\n+throw"
+            + "|+newobj System.Void System.NullReferenceException::.ctor()\n+throw"
             + "|+newobj System.Void System.NullReferenceException::.ctor()\n+throw")]
         [InlineData("EHR", "-Catch System.NullReferenceException|-endfinally&-Finally")]
         [InlineData("EOC", "-ceq\n+callvirt System.Boolean System.Object::Equals(System.Object)"
             + "|-call System.Boolean Samples.Money::op_Equality(Samples.Money,Samples.Money)\n+callvirt System.Boolean System.Object::Equals(System.Object)"
+            + "|-callvirt System.Boolean System.Object::Equals(System.Object)\n+ceq"
+            + "|-ceq\n+callvirt System.Boolean System.Object::Equals(System.Object)"
+            + "|-callvirt System.Boolean System.Object::Equals(System.Object)\n+call System.Boolean System.Version::op_Equality(System.Version,System.Version)"
             + "|-callvirt System.Boolean System.Object::Equals(System.Object)\n+ceq")]
         [InlineData("IPC", "-ldstr dog\n-call System.Void Samples.Animal::.ctor(System.String)\n+nop\n+call System.Void Samples.Animal::.ctor()")]
-        [InlineData("JID", "-stfld System.Int32 Samples.Counter::Start\n+pop\n+pop|-stsfld System.Int32 Samples.Counter::Step\n+pop")]
-        [InlineData("OMR", "-ldarg.2&+call System.String Samples.Greeter::Greet(System.String)"
-            + "|-ldarg.1&+call System.String Samples.Greeter::Greet(System.String)")]
+        [InlineData("JID", "-stfld System.Int32 Samples.Counter::Start\n+pop\n+pop|-stsfld System.Int32 Samples.Counter::Step\n+pop"
+            + "|-stfld System.Int32 Samples.Tally::Min\n+pop\n+pop&!Max")]
+        [InlineData("OMR", "-ldarg.2&+call System.String Samples.Greeter::Greet(System.String)&-Catch System.NullReferenceException"
+            + "|-ldarg.1&+call System.String Samples.Greeter::Greet(System.String)&-Catch System.NullReferenceException")]
         [InlineData("PNC", "-newobj System.Void Samples.Animal::.ctor()\n+newobj System.Void Samples.Dog::.ctor()")]
         public void EachOperatorMakesOneMutantForEachChangeItsRulesAllow(string operatorName, string expected)
         {
@@ -68,7 +74,10 @@ namespace ILMutatorLib.Tests
                 Assert.Equal(operatorName + "_" + (i + 1), mutant.OperatorName);
                 Assert.True(File.Exists(mutant.LocationName) && File.Exists(mutant.LocationName + ".mi.xml"));
                 foreach (string piece in mutants[i].Split('&'))
-                    Assert.Contains(piece, changes(mutant));
+                    if (piece.StartsWith("!"))
+                        Assert.DoesNotContain(piece.Substring(1), changes(mutant));
+                    else
+                        Assert.Contains(piece, changes(mutant));
             }
         }
 

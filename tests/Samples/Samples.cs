@@ -82,6 +82,32 @@ namespace Samples
     }
 
     /// <summary>
+    /// Methods combined into two fields, and a parameter combined into a local before and after a
+    /// method: no pair for DMO to swap.
+    /// </summary>
+    public class Wiring
+    {
+        public static Action<int> OnTick;
+
+        public static Func<string, int> OnCount;
+
+        static void Tick(int n) { }
+
+        static int Count(string s) { return s.Length; }
+
+        public static void Wire() { OnTick += Tick; OnCount += Count; }
+
+        public static Action<int> Chain(Action<int> other)
+        {
+            Action<int> steps = other;
+            steps += other;
+            steps += Tick;
+            steps += other;
+            return steps;
+        }
+    }
+
+    /// <summary>
     /// A lone catch (EHC), and a catch with a finally in one method (EHC, EHR).
     /// </summary>
     public class Guard
@@ -137,8 +163,9 @@ namespace Samples
 #pragma warning restore 660, 661
 
     /// <summary>
-    /// == of two class-typed objects stored to a local, an op_Equality call and an Equals call
-    /// (EOC).
+    /// == of two class-typed objects stored to a local, an op_Equality call and an Equals call;
+    /// then == of a static method's fifth and sixth parameters, Equals on a Version, whose
+    /// op_Equality is in mscorlib, and Equals on an array element (EOC).
     /// </summary>
     public class Comparer
     {
@@ -151,6 +178,16 @@ namespace Samples
         public static bool SameMoney(Money a, Money b) { return a == b; }
 
         public static bool Equal(Item a, Item b) { return a.Equals(b); }
+
+        public static bool SameOfSix(int a, int b, int c, int d, Item e, Item f)
+        {
+            bool same = e == f;
+            return same;
+        }
+
+        public static bool SameVersion(Version a, Version b) { return ((object)a).Equals(b); }
+
+        public static bool EqualFirst(object[] items, object b) { return items[0].Equals(b); }
     }
 
     /// <summary>
@@ -186,13 +223,36 @@ namespace Samples
         public static int Step = 3;
     }
 
+    public class Bag<T> { }
+
     /// <summary>
-    /// An overload with fewer parameters and the same return type (OMR).
+    /// A field set in one constructor's body, which JID reads as an initialiser since the generic
+    /// base's constructor call is not told apart, and a field with an initialiser in both (JID).
+    /// Its base is a generic instance of a type in this assembly (IPC).
+    /// </summary>
+    public class Tally : Bag<int>
+    {
+        public int Max;
+
+        public int Min = 1;
+
+        public Tally() { Max = 9; }
+
+        public Tally(int max) { }
+    }
+
+    /// <summary>
+    /// An overload with fewer parameters and the same return type, for a method with a catch
+    /// (OMR).
     /// </summary>
     public class Greeter
     {
         public string Greet(string name) { return "Hello " + name; }
 
-        public string Greet(string name, string title) { return "Hello " + title + " " + name; }
+        public string Greet(string name, string title)
+        {
+            try { return "Hello " + title + " " + name; }
+            catch (NullReferenceException) { return name; }
+        }
     }
 }

@@ -65,13 +65,14 @@ namespace ILMutatorLib.Operators
                                 mI1 = delegatedMethod(inst, out mE1);
                                 storedVariable = localVariable(inst);
                             }
-                            else if (localVariable(inst) == storedVariable)
+                            else if (storedVariable != -1 && localVariable(inst) == storedVariable)
                             {
                                 mI2 = delegatedMethod(inst, out mE2);
 
                                 // The key is built from the two ldftn offsets, so each pair in a
-                                // method is swapped only once across calls.
-                                if (mI2 != null && !applied.Contains(getHash(method, mE1, mE2)))
+                                // method is swapped only once across calls. A Combine with no ldftn
+                                // of its own walks back to the first one's, which is no pair.
+                                if (mI2 != null && mE2 != mE1 && !applied.Contains(getHash(method, mE1, mE2)))
                                 {
                                     ILProcessor cw = method.Body.GetILProcessor();
                                     before = Helper.GetInstance().methodBody(method);
@@ -106,17 +107,17 @@ namespace ILMutatorLib.Operators
 
         /// <summary>
         /// Walks backwards from the Combine call to the nearest ldftn and returns its target
-        /// method. It expects an ldftn somewhere before the call.
+        /// method, or null when no ldftn comes before the call.
         /// </summary>
         private MethodReference delegatedMethod(Instruction instruction, out Instruction ldftnInst)
         {
             Instruction inst = instruction;
-            while (inst.OpCode != OpCodes.Ldftn)
+            while (inst != null && inst.OpCode != OpCodes.Ldftn)
             {
                 inst = inst.Previous;
             }
             ldftnInst = inst;
-            return (MethodReference)inst.Operand;
+            return inst == null ? null : (MethodReference)inst.Operand;
         }
 
         /// <summary>

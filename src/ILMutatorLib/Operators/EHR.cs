@@ -81,8 +81,8 @@ namespace ILMutatorLib.Operators
         }
 
         /// <summary>
-        /// The key holds the handler kind and catch type but no offset, so two handlers of the same
-        /// kind and type in one method share a key and only the first is ever removed.
+        /// The key holds the handler kind, catch type and offset, so two handlers of the same kind
+        /// and type in one method have keys of their own.
         /// </summary>
         private string getHash(TypeDefinition type, MethodDefinition method, ExceptionHandler exh)
         {
@@ -99,6 +99,7 @@ namespace ILMutatorLib.Operators
             sb.Append("||");
             sb.Append(exh.HandlerType.ToString());
             sb.Append(exh.CatchType);
+            sb.Append(exh.HandlerStart.Offset);
             return sb.ToString();
         }
 

@@ -112,15 +112,16 @@ namespace ILMutatorLib.Operators
                                     IList<TypeReference> list = Helper.GetInstance().getTypeRefForArgs(method, inst);
                                     TypeReference typeRef = list[0];
                                     MethodReference opEqualityForType = null;
-                                    // Object declares no op_Equality, so the lookup is skipped and
-                                    // ceq is used.
-                                    if (typeRef.FullName != "System.Object")
+                                    // Object declares no op_Equality, and the constant placeholder
+                                    // names no type to look in, so the lookup is skipped and ceq is
+                                    // used.
+                                    if (typeRef.FullName != "System.Object" && typeRef.Name != "constant")
                                     { 
                                         opEqualityForType = getOpEqualityFor(typeRef);
                                     }
                                     if (opEqualityForType != null)
                                     {
-                                        Instruction callNewEquals = worker.Create(OpCodes.Call, opEqualityForType);
+                                        Instruction callNewEquals = worker.Create(OpCodes.Call, module.Import(opEqualityForType));
                                         worker.Replace(inst, callNewEquals);
                                         applied.Add(getHash(method, inst));
                                     }

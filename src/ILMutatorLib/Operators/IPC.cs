@@ -99,12 +99,13 @@ namespace ILMutatorLib.Operators
                         inst.Operand = constructor.DeclaringType.Module.Import(baseParameterlessConstructor);
                         Instruction pushTheFirstVarOnTopOfTheStack = null;
                         // Walks backwards from the call to the nearest ldarg.0, which loads the
-                        // instance, and replaces every instruction in between with a nop. This
-                        // relies on an ldarg.0 preceding the call.
+                        // instance, and replaces every instruction in between with a nop of its
+                        // own. This relies on an ldarg.0 preceding the call.
                         for (pushTheFirstVarOnTopOfTheStack = inst.Previous;
                             pushTheFirstVarOnTopOfTheStack.OpCode != OpCodes.Ldarg_0; 
                             pushTheFirstVarOnTopOfTheStack = nop.Previous)
                         {
+                            nop = worker.Create(OpCodes.Nop);
                             worker.Replace(pushTheFirstVarOnTopOfTheStack, nop);
                         }
                         m_dst = Helper.GetInstance().methodBody(constructor);

@@ -82,7 +82,8 @@ namespace ILMutatorLib.Operators
 
                     // the case its not part of the static constructor
                     bool assignmentFound = false;
-                    // The field is reported only if every instance constructor assigns it. The
+                    // The field is reported only if every instance constructor assigns it, so
+                    // the constructors are rewritten only once all of them are found to. The
                     // listings of each constructor are appended one after another.
                     foreach (MethodDefinition md1 in typeConstructors)
                     {
@@ -90,7 +91,7 @@ namespace ILMutatorLib.Operators
                         {
                             continue;
                         }
-                        assignmentFound = existsAssignment(fd, md1, typeBaseType);
+                        assignmentFound = existsAssignment(fd, md1, typeBaseType, false);
                         if (!assignmentFound)
                         {
                             break;
@@ -99,6 +100,10 @@ namespace ILMutatorLib.Operators
 
                     if (assignmentFound)
                     {
+                        foreach (MethodDefinition md1 in typeConstructors.Where(c => !c.IsStatic))
+                        {
+                            existsAssignment(fd, md1, typeBaseType, true);
+                        }
                         applied.Add(getHash(typeDef, fd));
                         Console.Out.WriteLine(getHash(typeDef, fd));
                         before = m_src;
@@ -117,9 +122,9 @@ namespace ILMutatorLib.Operators
 
         /// <summary>
         /// Looks for ldarg.0, constant load, stfld of this field, which is how field initialisers
-        /// appear before the base constructor call.
+        /// appear before the base constructor call, and rewrites it when rewrite is true.
         /// </summary>
-        bool existsAssignment(FieldDefinition field, MethodDefinition constructor, TypeReference typeBaseType)
+        bool existsAssignment(FieldDefinition field, MethodDefinition constructor, TypeReference typeBaseType, bool rewrite)
         {
             Collection<Instruction> ic = constructor.Body.Instructions;
             ILProcessor cw = constructor.Body.GetILProcessor();
@@ -159,11 +164,16 @@ namespace ILMutatorLib.Operators
                     && third.OpCode == OpCodes.Stfld
                     && third.Operand == field)
                 {
+                    if (!rewrite)
+                    {
+                        return true;
+                    }
                     // Uses += because several constructors may be rewritten for one field.
                     m_src += Helper.GetInstance().methodBody(constructor);
                     Instruction popInst = cw.Create(OpCodes.Pop);
-                    // The stfld is rewritten so the field is no longer assigned here.
-                    cw.InsertAfter(third, popInst);
+                    // The stfld is rewritten into two pops, of the constant and of this, so the
+                    // field is no longer assigned here.
+                    cw.InsertAfter(third, cw.Create(OpCodes.Pop));
                     cw.Replace(third, popInst);
                     m_dst += Helper.GetInstance().methodBody(constructor);
                     return true;

@@ -130,6 +130,8 @@ namespace ILMutatorLib.Operators
                             worker.Remove(tmp);
                             tmp = FoundRet.Next;
                         }
+                        // The exception handlers guarded the removed code, so they go with it.
+                        method.Body.ExceptionHandlers.Clear();
                         m_dst = Helper.GetInstance().methodBody(method);
                     }
                 }
@@ -212,8 +214,7 @@ namespace ILMutatorLib.Operators
                 return false;
             foreach (ParameterDefinition param in method.Parameters)
             {
-                // Checks the parameter name, not its type.
-                if (param.Name == "Object[]")
+                if (param.ParameterType.Name == "Object[]")
                     return true;
             }
             return false;
