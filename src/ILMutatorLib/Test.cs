@@ -96,8 +96,8 @@ namespace ILMutatorLib
         }
 
         /// <summary>
-        /// For test cases with the same outcome, adds the index when 100 times the original time is
-        /// greater than the mutant time, for example 0.01 gives 1 against 0.5. Parsing uses the
+        /// For test cases with the same outcome, adds the index when the mutant time is greater than
+        /// 100 times the original time, for example 2 against 0.01, which gives 1. Parsing uses the
         /// current culture.
         /// </summary>
         public List<int> GetTimeDifferences(List<testcaseType> mutant)
@@ -114,7 +114,7 @@ namespace ILMutatorLib
                         double time1 = Double.Parse(firstList[i].time);
                         double time2 = Double.Parse(mutant[i].time);
 
-                        if (100 * time1 > time2)
+                        if (time2 > 100 * time1)
                         {
                             indexes.Add(i);
                         }

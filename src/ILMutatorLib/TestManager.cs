@@ -194,6 +194,8 @@ namespace ILMutatorLib
 
                 // Cleared first so that a run producing no output returns only the newline.
                 processOutput = null;
+                // An earlier run's result file is deleted, so a run that writes none gets no result.
+                File.Delete(XMLoutputAbsolute);
 
                 process.Start();
                 process.BeginOutputReadLine();
@@ -232,7 +234,7 @@ namespace ILMutatorLib
         {
             if (!String.IsNullOrEmpty(outLine.Data))
             {
-                processOutput = outLine.Data;
+                processOutput = processOutput == null ? outLine.Data : processOutput + Environment.NewLine + outLine.Data;
             }
         }
 
@@ -243,15 +245,16 @@ namespace ILMutatorLib
         public resultType GetResult(string location)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(resultType));
-            Stream stream = new FileStream(location, FileMode.Open);
-            XmlReaderSettings settings = new XmlReaderSettings();
-            settings.DtdProcessing = DtdProcessing.Prohibit;
-            settings.XmlResolver = null;
-            XmlReader reader = XmlReader.Create(stream, settings);
-            resultType result = (resultType)serializer.Deserialize(reader);
-            reader.Close();
-            stream.Close();
-            return result;
+            using (Stream stream = new FileStream(location, FileMode.Open))
+            {
+                XmlReaderSettings settings = new XmlReaderSettings();
+                settings.DtdProcessing = DtdProcessing.Prohibit;
+                settings.XmlResolver = null;
+                using (XmlReader reader = XmlReader.Create(stream, settings))
+                {
+                    return (resultType)serializer.Deserialize(reader);
+                }
+            }
         }
 
         #region Settings

@@ -45,6 +45,13 @@ namespace ILMutatorLib.Tests
             Assert.Equal(new[] { 0 }, item.Tests[0].GetDifferences(item.MutatedAssemblies[0].Tests[0].TestCases));
             Assert.False(item.MutatedAssemblies[1].IsKilled);
             Assert.Equal("AORB_2", item.MutatedAssemblies[1].OperatorName);
+
+            // Debian's own runner refuses the options and writes no result file; the file of the
+            // first run beside the original is not read as this run's result.
+            Test again = new Test(samplesTests());
+            TestManager.GetInstance().NUnitConsolePath = "/usr/bin";
+            TestManager.GetInstance().RunTests(item.Location, again);
+            Assert.Null(again.Result);
         }
 
         static Test run(params string[] successAndTime)
@@ -62,8 +69,8 @@ namespace ILMutatorLib.Tests
 
             Assert.Equal(new[] { 1 }, original.GetDifferences(run("True 5", "False 0.01", "False 0.01").TestCases));
             Assert.Empty(original.GetDifferences(run("False 0.01", "False 0.01").TestCases));
-            // 100 times the original's 0.01 is 1: more than 0.5, not more than 2; outcomes must agree.
-            Assert.Equal(new[] { 0 }, original.GetTimeDifferences(run("True 0.5", "True 2", "True 0.5").TestCases));
+            // 100 times the original's 0.01 is 1: 2 is more, 0.5 is not; outcomes must agree.
+            Assert.Equal(new[] { 1 }, original.GetTimeDifferences(run("True 0.5", "True 2", "True 0.5").TestCases));
         }
 
         [Fact]
