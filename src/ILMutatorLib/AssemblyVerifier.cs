@@ -28,7 +28,10 @@ namespace ILMutatorLib
             peVerify.Start();
             output = peVerify.StandardOutput.ReadToEnd();
             peVerify.WaitForExit();
-            return peVerify.ExitCode;
+            int exitCode = peVerify.ExitCode;
+            // Releases the process handle.
+            peVerify.Close();
+            return exitCode;
         }
 
         /// <summary>

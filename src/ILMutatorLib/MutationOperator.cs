@@ -76,8 +76,9 @@ namespace ILMutatorLib
             } while (found && (maxMutants== 0 || retList.Count != maxMutants));
 
             TimeSpan time = DateTime.Now - start;
-            // Only the seconds and milliseconds parts are kept, e.g. 1 min 2.5 s shows as "2,500".
-            elapsedTime = time.Seconds + "," + time.Milliseconds;
+            // Whole seconds, minutes included, and milliseconds in three digits, e.g. 1 min 2.05 s
+            // shows as "62,050".
+            elapsedTime = (int)time.TotalSeconds + "," + time.Milliseconds.ToString("000");
 
             // Cleared so the next run of this operator starts from the first mutation again.
             applied.Clear();
