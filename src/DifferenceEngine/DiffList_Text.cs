@@ -13,9 +13,9 @@ namespace DifferenceEngine
 		{
 			_lines = new ArrayList();
 
-			// Splitting on each newline character separately turns a "\r\n" pair into an extra
-			// empty line.
-			string[] lines = text.Split(Environment.NewLine.ToCharArray());
+			// Split on the whole newline, so where it is "\r\n" the pair ends one line and adds no
+			// empty one.
+			string[] lines = text.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 			foreach(string line in lines)
 			{
 				// Lines longer than 1024 characters throw rather than being truncated.
