@@ -50,7 +50,14 @@ namespace ILMutatorLib.Tests
             // first run beside the original is not read as this run's result.
             Test again = new Test(samplesTests());
             TestManager.GetInstance().NUnitConsolePath = "/usr/bin";
-            TestManager.GetInstance().RunTests(item.Location, again);
+            try
+            {
+                TestManager.GetInstance().RunTests(item.Location, again);
+            }
+            finally
+            {
+                manager();
+            }
             Assert.Null(again.Result);
         }
 
