@@ -243,7 +243,7 @@ namespace Samples
 
     /// <summary>
     /// An overload with fewer parameters and the same return type, for a method with a catch
-    /// (OMR).
+    /// (OMR, EHC).
     /// </summary>
     public class Greeter
     {
