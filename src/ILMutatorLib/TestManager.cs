@@ -245,16 +245,23 @@ namespace ILMutatorLib
         public resultType GetResult(string location)
         {
             XmlSerializer serializer = new XmlSerializer(typeof(resultType));
-            using (Stream stream = new FileStream(location, FileMode.Open))
+            Stream stream = new FileStream(location, FileMode.Open);
+            XmlReaderSettings settings = new XmlReaderSettings();
+            settings.DtdProcessing = DtdProcessing.Prohibit;
+            settings.XmlResolver = null;
+            XmlReader reader = XmlReader.Create(stream, settings);
+            resultType result;
+            // Closed also when the file does not deserialize, so it is not left locked.
+            try
             {
-                XmlReaderSettings settings = new XmlReaderSettings();
-                settings.DtdProcessing = DtdProcessing.Prohibit;
-                settings.XmlResolver = null;
-                using (XmlReader reader = XmlReader.Create(stream, settings))
-                {
-                    return (resultType)serializer.Deserialize(reader);
-                }
+                result = (resultType)serializer.Deserialize(reader);
             }
+            finally
+            {
+                reader.Close();
+                stream.Close();
+            }
+            return result;
         }
 
         #region Settings
