@@ -51,18 +51,18 @@ namespace ILMutatorLib.Operators
                                 {
 
                                     Instruction prev = inst.Previous;
-                                    MethodReference refereced = prev.Operand as MethodReference;
+                                    MethodReference referenced = prev.Operand as MethodReference;
                                     MethodDefinition methodDefinition
-                                        = Helper.GetInstance().getMethodDefByMemberRef(refereced);
+                                        = Helper.GetInstance().getMethodDefByMemberRef(referenced);
                                     MethodDefinition md = getSimilarMD(method, prev, methodDefinition);
                                     if (md != null)
                                     {
                                         ILProcessor worker = method.Body.GetILProcessor();
                                         // The ldftn keeps its size when only the method token
                                         // changes, so the offset used in the key stays valid.
-                                        Instruction pts = worker.Create(OpCodes.Ldftn, md);
+                                        Instruction newInstruction = worker.Create(OpCodes.Ldftn, md);
                                         before = Helper.GetInstance().methodBody(method);
-                                        worker.Replace(prev, pts);
+                                        worker.Replace(prev, newInstruction);
                                         after = Helper.GetInstance().methodBody(method);
                                         // The key records both the original target and the chosen
                                         // one, so the next call at this site picks another
