@@ -44,9 +44,8 @@ namespace ILMutatorLib.Operators
                 TypeReference typeBaseType = typeDef.BaseType;
                 Collection<FieldDefinition> fields = typeDef.Fields;
                 List<MethodDefinition> typeConstructors = typeDef.GetConstructors().ToList();
-                // The static parameterless constructor, that is the type initializer. It is null
-                // when the type has none.
-                MethodDefinition typeDefConstructorWithDefaultParameters = typeDef.GetStaticConstructor();
+                // Null when the type has no type initializer.
+                MethodDefinition typeInitializer = typeDef.GetStaticConstructor();
                 if (typeConstructors.Count == 0)
                 {
                     continue;
@@ -61,9 +60,9 @@ namespace ILMutatorLib.Operators
                     }
 
                     // if the assigment is part of the static constructor
-                    if (fd.IsStatic && typeDefConstructorWithDefaultParameters != null)
+                    if (fd.IsStatic && typeInitializer != null)
                     {
-                        if (!mutateStaticField(fd, typeDefConstructorWithDefaultParameters))
+                        if (!mutateStaticField(fd, typeInitializer))
                         {
                             continue;
                         }
@@ -85,13 +84,13 @@ namespace ILMutatorLib.Operators
                     // The field is reported only if every instance constructor assigns it, so
                     // the constructors are rewritten only once all of them are found to. The
                     // listings of each constructor are appended one after another.
-                    foreach (MethodDefinition md1 in typeConstructors)
+                    foreach (MethodDefinition constructor in typeConstructors)
                     {
-                        if (md1.IsStatic)
+                        if (constructor.IsStatic)
                         {
                             continue;
                         }
-                        assignmentFound = existsAssignment(fd, md1, typeBaseType, false);
+                        assignmentFound = existsAssignment(fd, constructor, typeBaseType, false);
                         if (!assignmentFound)
                         {
                             break;
@@ -100,9 +99,9 @@ namespace ILMutatorLib.Operators
 
                     if (assignmentFound)
                     {
-                        foreach (MethodDefinition md1 in typeConstructors.Where(c => !c.IsStatic))
+                        foreach (MethodDefinition constructor in typeConstructors.Where(c => !c.IsStatic))
                         {
-                            existsAssignment(fd, md1, typeBaseType, true);
+                            existsAssignment(fd, constructor, typeBaseType, true);
                         }
                         applied.Add(getHash(typeDef, fd));
                         Console.Out.WriteLine(getHash(typeDef, fd));
