@@ -727,17 +727,17 @@ namespace ILMutatorLib
             TypeReference[] typeRefs = new TypeReference[numberOfArgs];
             // The loop assumes a previous instruction exists and stops early once every argument
             // has been matched; with no arguments it does not run.
-            Instruction index = inst.Previous;
+            Instruction previous = inst.Previous;
             while (numberOfArgs > 0)
             {
-                if (index.OpCode == OpCodes.Call || index.OpCode == OpCodes.Callvirt)
+                if (previous.OpCode == OpCodes.Call || previous.OpCode == OpCodes.Callvirt)
                 {
                     // Only the first producer found for a slot is kept; nested calls then raise
                     // the counter to cover their own operands, whose indices fall outside the
                     // array and are skipped.
                     if (numberOfArgs - 1 < typeRefs.Length && typeRefs[numberOfArgs - 1] == null)
                     {
-                        typeRefs[numberOfArgs - 1] = ((MethodReference)index.Operand).MethodReturnType.ReturnType;
+                        typeRefs[numberOfArgs - 1] = ((MethodReference)previous.Operand).MethodReturnType.ReturnType;
                     }
                     numberOfArgs--;
                     if (numberOfArgs == 0)
@@ -746,17 +746,17 @@ namespace ILMutatorLib
                     }
                     // The operands of a nested call are also on the stack before it, so they are
                     // added to the count and skipped over.
-                    numberOfArgs += ((MethodReference)(index.Operand)).Parameters.Count;
-                    if (((MethodReference)(index.Operand)).HasThis)
+                    numberOfArgs += ((MethodReference)(previous.Operand)).Parameters.Count;
+                    if (((MethodReference)(previous.Operand)).HasThis)
                     {
                         numberOfArgs++;
                     }
                 }
-                else if (index.OpCode == OpCodes.Newobj)
+                else if (previous.OpCode == OpCodes.Newobj)
                 {
                     if (numberOfArgs - 1 < typeRefs.Length && typeRefs[numberOfArgs - 1] == null)
                     {
-                        typeRefs[numberOfArgs - 1] = ((MethodReference)index.Operand).DeclaringType;
+                        typeRefs[numberOfArgs - 1] = ((MethodReference)previous.Operand).DeclaringType;
                     }
                     numberOfArgs--;
                     if (numberOfArgs == 0)
@@ -765,13 +765,13 @@ namespace ILMutatorLib
                     }
                     // newobj consumes its constructor arguments but no this, so only the parameter
                     // count is added.
-                    numberOfArgs += ((MethodReference)(index.Operand)).Parameters.Count;
+                    numberOfArgs += ((MethodReference)(previous.Operand)).Parameters.Count;
                 }
 
                 else
                 {
                     TypeReference tr;
-                    if (this.opCodeIsLocalVariableLoading(method, index, out tr))
+                    if (this.opCodeIsLocalVariableLoading(method, previous, out tr))
                     {
                         if (numberOfArgs - 1 < typeRefs.Length && typeRefs[numberOfArgs - 1] == null)
                         {
@@ -784,7 +784,7 @@ namespace ILMutatorLib
                         }
                     }
                     //ldarg
-                    else if (this.opCodeIsArgumentLoading(method, index, out tr))
+                    else if (this.opCodeIsArgumentLoading(method, previous, out tr))
                     {
                         if (numberOfArgs - 1 < typeRefs.Length && typeRefs[numberOfArgs - 1] == null)
                         {
@@ -796,7 +796,7 @@ namespace ILMutatorLib
                             break;
                         }
                     }
-                    else if (this.opCodeIsConstantLoading(index.OpCode))
+                    else if (this.opCodeIsConstantLoading(previous.OpCode))
                     {
                         //ako se radi o loadanju konstante za proizvoljni tip ćemo postaviti tip na CONSTANT
                         if (numberOfArgs - 1 < typeRefs.Length && typeRefs[numberOfArgs - 1] == null)
@@ -812,7 +812,7 @@ namespace ILMutatorLib
                             break;
                         }
                     }
-                    else if (index.OpCode == OpCodes.Ldnull)
+                    else if (previous.OpCode == OpCodes.Ldnull)
                     {
                         //ako se radi o loadanju NULL za proizvoljni tip ćemo postaviti tip na NULL
                         if (numberOfArgs - 1 < typeRefs.Length && typeRefs[numberOfArgs - 1] == null)
@@ -827,11 +827,11 @@ namespace ILMutatorLib
                         }
                     }
                     //Field
-                    else if (index.OpCode == OpCodes.Ldfld || index.OpCode == OpCodes.Ldsfld)
+                    else if (previous.OpCode == OpCodes.Ldfld || previous.OpCode == OpCodes.Ldsfld)
                     {
                         if (numberOfArgs - 1 < typeRefs.Length && typeRefs[numberOfArgs - 1] == null)
                         {
-                            typeRefs[numberOfArgs - 1] = ((FieldReference)(index.Operand)).FieldType;
+                            typeRefs[numberOfArgs - 1] = ((FieldReference)(previous.Operand)).FieldType;
                         }
                         numberOfArgs--;
                         if (numberOfArgs == 0)
@@ -840,7 +840,7 @@ namespace ILMutatorLib
                         }
                         // ldfld pops an object reference to read from, so one more earlier value
                         // must be consumed.
-                        if (index.OpCode == OpCodes.Ldfld)
+                        if (previous.OpCode == OpCodes.Ldfld)
                         {
                             numberOfArgs++;
                         }
@@ -862,7 +862,7 @@ namespace ILMutatorLib
                     }
 
                 }
-                index = index.Previous;
+                previous = previous.Previous;
             }
 
             args.AddRange(typeRefs);
