@@ -35,9 +35,9 @@ namespace ILMutatorLib.Operators
             // ceq and op_Equality, pops two operands and pushes one result, so the stack shape is
             // kept. If the first operand is null at run time, the mutated callvirt throws
             // NullReferenceException instead of comparing.
-            var MethodInfoForEquals =
+            var methodInfoForEquals =
                 typeof(object).GetMethod("Equals", new[] { typeof(object) });
-            MethodReference equalsMethodReference = asm.MainModule.Import(MethodInfoForEquals);
+            MethodReference equalsMethodReference = asm.MainModule.Import(methodInfoForEquals);
 
             foreach (TypeDefinition type in types)
             {
@@ -84,8 +84,8 @@ namespace ILMutatorLib.Operators
                                 // String op_Equality already compares contents, so swapping it for
                                 // Equals would not change what is compared; such calls are
                                 // skipped.
-                                if (((inst.Operand as MethodReference).Parameters[0] as ParameterDefinition).ParameterType.FullName == "System.String"
-                                    && ((inst.Operand as MethodReference).Parameters[1] as ParameterDefinition).ParameterType.FullName == "System.String")
+                                if ((inst.Operand as MethodReference).Parameters[0].ParameterType.FullName == "System.String"
+                                    && (inst.Operand as MethodReference).Parameters[1].ParameterType.FullName == "System.String")
                                     continue;
 
                                 IList<TypeReference> list = Helper.GetInstance().getTypeRefForArgs(method, inst);
@@ -223,9 +223,9 @@ namespace ILMutatorLib.Operators
             // counts.
             if (!isProceededByTheNegation)
             {
-                int constant = 0;
-                if (Helper.GetInstance().opCodeIsLocalVariableStoring(possibleStoreLoad, out constant) ||
-                    Helper.GetInstance().opCodeIsLocalVariableLoading(possibleStoreLoad, out constant))
+                int index = 0;
+                if (Helper.GetInstance().opCodeIsLocalVariableStoring(possibleStoreLoad, out index) ||
+                    Helper.GetInstance().opCodeIsLocalVariableLoading(possibleStoreLoad, out index))
                     return true;
             }
             return false;
@@ -236,14 +236,14 @@ namespace ILMutatorLib.Operators
         /// </summary>
         private bool isStoringLoading(Instruction inst)
         {
-            int constant = 0;
-            if (Helper.GetInstance().opCodeIsLocalVariableStoring(inst, out constant))
+            int storeIndex = 0;
+            if (Helper.GetInstance().opCodeIsLocalVariableStoring(inst, out storeIndex))
             {
                 inst = inst.Next;
-                int constant2;
-                if (Helper.GetInstance().opCodeIsLocalVariableLoading(inst, out constant2))
+                int loadIndex;
+                if (Helper.GetInstance().opCodeIsLocalVariableLoading(inst, out loadIndex))
                 {
-                    if (constant == constant2)
+                    if (storeIndex == loadIndex)
                         return true;
                 }
             }
