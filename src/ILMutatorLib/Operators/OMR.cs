@@ -110,32 +110,26 @@ namespace ILMutatorLib.Operators
             Instruction first = method.Body.Instructions[0];
             if (!bothStatic)
             {
-                Instruction FoundLdArg0 = worker.Create(OpCodes.Ldarg_0);
-                worker.InsertBefore(first, FoundLdArg0);
+                Instruction ldArg0 = worker.Create(OpCodes.Ldarg_0);
+                worker.InsertBefore(first, ldArg0);
             }
             foreach (ParameterDefinition param in parameters)
             {
                 worker.InsertBefore(first, Helper.GetInstance().createLdArg(method, param));
             }
+            Instruction call = worker.Create(OpCodes.Call, foundedMethod);
+            worker.InsertBefore(first, call);
+            Instruction ret = worker.Create(OpCodes.Ret);
+            worker.InsertBefore(first, ret);
+            Instruction removable = first;
+            while (removable != null)
             {
-                Instruction FoundCall = worker.Create(OpCodes.Call, foundedMethod);
-                worker.InsertBefore(first, FoundCall);
-                {
-                    Instruction FoundRet = worker.Create(OpCodes.Ret);
-                    worker.InsertBefore(first, FoundRet);
-                    {
-                        Instruction tmp = first;
-                        while (tmp != null)
-                        {
-                            worker.Remove(tmp);
-                            tmp = FoundRet.Next;
-                        }
-                        // The exception handlers guarded the removed code, so they go with it.
-                        method.Body.ExceptionHandlers.Clear();
-                        m_dst = Helper.GetInstance().methodBody(method);
-                    }
-                }
+                worker.Remove(removable);
+                removable = ret.Next;
             }
+            // The exception handlers guarded the removed code, so they go with it.
+            method.Body.ExceptionHandlers.Clear();
+            m_dst = Helper.GetInstance().methodBody(method);
         }
 
         /// <summary>
