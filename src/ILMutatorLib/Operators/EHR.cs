@@ -108,8 +108,6 @@ namespace ILMutatorLib.Operators
         {
             ILProcessor wrkr = method.Body.GetILProcessor();
 
-            Instruction nop = wrkr.Create(OpCodes.Nop);
-
             Instruction curr = start;
             Instruction next = curr.Next;
 
