@@ -72,29 +72,23 @@ namespace ILMutatorLib
         ///</summary>
         public string Serialize()
         {
-            string xml = null;
             MemoryStream ms = new MemoryStream();
             XmlSerializer s = new XmlSerializer(typeof(MutationInfo));
 
+            // Serialize flushes the writer, so the stream holds the whole document.
             XmlTextWriter wr = new XmlTextWriter(ms, Encoding.UTF8);
             s.Serialize(wr, this);
 
-            // The writer is not flushed, so buffered output may be missing from the bytes read
-            // here.
-            ms = (MemoryStream)wr.BaseStream;
             // Decoding with a new UTF8Encoding leaves a leading byte order mark as a character in
             // the string.
-            xml = UTF8ByteArrayToString(ms.ToArray());
-            return xml;
+            return UTF8ByteArrayToString(ms.ToArray());
         }
 
         private string UTF8ByteArrayToString(byte[] characters)
         {
             UTF8Encoding encoding = new UTF8Encoding();
 
-            string constructedString = encoding.GetString(characters);
-
-            return (constructedString);
+            return encoding.GetString(characters);
         }
 
         #region Serialization and Deserialization
@@ -127,9 +121,7 @@ namespace ILMutatorLib
         {
             UTF8Encoding encoding = new UTF8Encoding();
 
-            byte[] byteArray = encoding.GetBytes(xml);
-
-            return (byteArray);
+            return encoding.GetBytes(xml);
         }
 
         #endregion
