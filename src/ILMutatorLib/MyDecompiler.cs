@@ -22,15 +22,13 @@ namespace ILMutatorLib
         public string CSharpCodeForOriginal()
         {
             MethodDefinition md = getMethodFromAssembly(m_mutationInfo.AssemblyPath);
-            string code = getCSharpCodeFromMethod(md);
-            return code;
+            return getCSharpCodeFromMethod(md);
         }
 
         public string CSharpCodeForMutant()
         {
             MethodDefinition md = getMethodFromAssembly(m_mutationInfo.MutatedAssemblyPath);
-            string code = getCSharpCodeFromMethod(md);
-            return code;
+            return getCSharpCodeFromMethod(md);
         }
 
         /// <summary>
